@@ -62,11 +62,8 @@ namespace Microsoft.JScript
 
     public class GlobalScope : ScriptObject, IActivationObject
     {
-        internal readonly GlobalScope parent;
-
         public GlobalScope(GlobalScope parent, VsaEngine engine)
         {
-            this.parent = parent;
             this.engine = engine;
         }
 
@@ -78,12 +75,10 @@ namespace Microsoft.JScript
 
     public class ScriptFunction : ScriptObject
     {
-        internal readonly String name;
         internal readonly MethodInfo method;
 
-        internal ScriptFunction(String name, MethodInfo method, VsaEngine engine)
+        internal ScriptFunction(MethodInfo method, VsaEngine engine)
         {
-            this.name = name;
             this.method = method;
             this.engine = engine;
         }
@@ -91,15 +86,8 @@ namespace Microsoft.JScript
 
     public sealed class JSLocalField
     {
-        internal readonly String name;
-        internal readonly Type type;
-        internal readonly int slotNumber;
-
         public JSLocalField(String name, RuntimeTypeHandle handle, int slotNumber)
         {
-            this.name = name;
-            this.type = Type.GetTypeFromHandle(handle);
-            this.slotNumber = slotNumber;
         }
     }
 
@@ -112,7 +100,7 @@ namespace Microsoft.JScript
             bool must_save_stack_locals, bool hasArgumentsObject, String text, Object declaringObject,
             VsaEngine engine)
         {
-            return new ScriptFunction(name, Type.GetTypeFromHandle(handle).GetMethod(method_name), engine);
+            return new ScriptFunction(Type.GetTypeFromHandle(handle).GetMethod(method_name), engine);
         }
     }
 
