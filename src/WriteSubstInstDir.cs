@@ -71,14 +71,14 @@ public class InstallPathUpdater : GlobalScope
                 "}", 
                 null, 
                 engine);
-        LateBinding _dotEqualOp0_Binding = new LateBinding("Length");
+        LateBinding argCountBinding = new LateBinding("Length");
         Equality _dotEqualOp0 = new Equality(53);
-        LateBinding _dotEqualOp1_Binding = new LateBinding("GetSpecialFolder");
+        LateBinding specialFolderBinding = new LateBinding("GetSpecialFolder");
         Equality _dotEqualOp1 = new Equality(53);
-        LateBinding _dotEqualOp2_Binding = new LateBinding("Path");
+        LateBinding runtimeWinPathBinding = new LateBinding("Path");
         Equality _dotEqualOp2 = new Equality(54);
         Equality _dotEqualOp3 = new Equality(53);
-        LateBinding _dotEqualOp4_Binding = new LateBinding("Path");
+        LateBinding compilerWinPathBinding = new LateBinding("Path");
         Equality _dotEqualOp4 = new Equality(54);
         T_ETACCOMPINI = "ETACCompiler.ini";
         T_RUNETACINI = "RunETAC.ini";
@@ -94,12 +94,12 @@ public class InstallPathUpdater : GlobalScope
         WindowsFolder = 0;
         CmdLineArgs = System.Environment.GetCommandLineArgs();
         Equality _dotEqualOp5 = _dotEqualOp0;
-        _dotEqualOp0_Binding.obj = Convert.ToObject(
+        argCountBinding.obj = Convert.ToObject(
             CmdLineArgs, engine);
         // Arguments count only when there are exactly three entries (program name, folder, mode);
         // any other count leaves Mode empty and nothing is rewritten.
         if (_dotEqualOp5.EvaluateEquality(
-            _dotEqualOp0_Binding.GetNonMissingValue(), 3))
+            argCountBinding.GetNonMissingValue(), 3))
         {
             // ArgStr is used as the base path and as the replacement text, so a folder given with
             // a trailing backslash yields doubled separators in built paths.
@@ -128,11 +128,11 @@ public class InstallPathUpdater : GlobalScope
             new Object[] { 
                 "Scripting.FileSystemObject"
              });
-        _dotEqualOp1_Binding.obj = Convert.ToObject(
+        specialFolderBinding.obj = Convert.ToObject(
             FileSystem, engine);
         // WindowsFolder is 0, which GetSpecialFolder takes as the Windows directory. This runs in
         // every mode, even when nothing is rewritten.
-        WinPath = _dotEqualOp1_Binding.Call(
+        WinPath = specialFolderBinding.Call(
             new Object[] { WindowsFolder }, 
             false, 
             false, 
@@ -179,11 +179,11 @@ public class InstallPathUpdater : GlobalScope
             if (_dotEqualOp3.EvaluateEquality(Mode, "1"))
             {
                 Equality _dotEqualOp6 = _dotEqualOp2;
-                _dotEqualOp2_Binding.obj = Convert.ToObject(
+                runtimeWinPathBinding.obj = Convert.ToObject(
                     WinPath, engine);
                 // Skips the Windows folder copy when GetSpecialFolder yields an empty path, so
                 // "\\RunETAC.ini" at a drive root is never written.
-                if (!_dotEqualOp6.EvaluateEquality(_dotEqualOp2_Binding.GetNonMissingValue(), ""))
+                if (!_dotEqualOp6.EvaluateEquality(runtimeWinPathBinding.GetNonMissingValue(), ""))
                 {
                     Path = (Convert.ToString(WinPath, true) + "\\" 
                                     + Convert.ToString(T_RUNETACINI, true));
@@ -227,9 +227,9 @@ public class InstallPathUpdater : GlobalScope
                 if (_dotEqualOp3.EvaluateEquality(Mode, "2"))
                 {
                     Equality _dotEqualOp7 = _dotEqualOp4;
-                    _dotEqualOp4_Binding.obj = Convert.ToObject(
+                    compilerWinPathBinding.obj = Convert.ToObject(
                         WinPath, engine);
-                    if (!_dotEqualOp7.EvaluateEquality(_dotEqualOp4_Binding.GetNonMissingValue(), ""))
+                    if (!_dotEqualOp7.EvaluateEquality(compilerWinPathBinding.GetNonMissingValue(), ""))
                     {
                         Path = (Convert.ToString(WinPath, true) + "\\" 
                                         + Convert.ToString(T_ETACCOMPINI, true));
@@ -258,77 +258,77 @@ public class InstallPathUpdater : GlobalScope
     {
         Object FileData;
         Object FileStr;
-        LateBinding _dotEqualOp0_Binding = new LateBinding("FileExists");
-        LateBinding _dotEqualOp1_Binding = new LateBinding("OpenTextFile");
-        LateBinding _dotEqualOp2_Binding = new LateBinding("ReadAll");
-        LateBinding _dotEqualOp3_Binding = new LateBinding("Close");
-        LateBinding _dotEqualOp4_Binding = new LateBinding("replace");
-        LateBinding _dotEqualOp5_Binding = new LateBinding("OpenTextFile");
-        LateBinding _dotEqualOp6_Binding = new LateBinding("Write");
-        LateBinding _dotEqualOp7_Binding = new LateBinding("Close");
-        _dotEqualOp0_Binding.obj = Convert.ToObject(
+        LateBinding fileExistsBinding = new LateBinding("FileExists");
+        LateBinding openForReadingBinding = new LateBinding("OpenTextFile");
+        LateBinding readAllBinding = new LateBinding("ReadAll");
+        LateBinding closeReadingBinding = new LateBinding("Close");
+        LateBinding replaceBinding = new LateBinding("replace");
+        LateBinding openForWritingBinding = new LateBinding("OpenTextFile");
+        LateBinding writeBinding = new LateBinding("Write");
+        LateBinding closeWritingBinding = new LateBinding("Close");
+        fileExistsBinding.obj = Convert.ToObject(
             FileSystem, engine);
         if (Convert.ToBoolean(
-            _dotEqualOp0_Binding.Call(
+            fileExistsBinding.Call(
                 new Object[] { pPath }, 
                 false, 
                 false, 
                 engine), 
             true))
         {
-            _dotEqualOp1_Binding.obj = Convert.ToObject(
+            openForReadingBinding.obj = Convert.ToObject(
                 FileSystem, engine);
             // The trailing arguments are: no creation of a missing file, and ASCII (TristateFalse)
             // rather than Unicode, so the file is read and written back in the same single-byte
             // encoding.
-            FileData = _dotEqualOp1_Binding.Call(
+            FileData = openForReadingBinding.Call(
                 new Object[] { pPath, ForReading, false, TristateFalse }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp2_Binding.obj = Convert.ToObject(
+            readAllBinding.obj = Convert.ToObject(
                 FileData, engine);
-            FileStr = _dotEqualOp2_Binding.Call(
+            FileStr = readAllBinding.Call(
                 new Object[  ]{ }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp3_Binding.obj = Convert.ToObject(
+            closeReadingBinding.obj = Convert.ToObject(
                 FileData, engine);
-            _dotEqualOp3_Binding.Call(
+            closeReadingBinding.Call(
                 new Object[  ]{ }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp4_Binding.obj = Convert.ToObject(
+            replaceBinding.obj = Convert.ToObject(
                 FileStr, engine);
             // With a global pattern, a replacement string that holds "$" sequences is expanded by
             // JScript replace rules, so a folder name containing "$&" or "$1" would be written
             // altered.
-            FileStr = _dotEqualOp4_Binding.Call(
+            FileStr = replaceBinding.Call(
                 new Object[] { T_INSTDIR_PAT, pReplStr }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp5_Binding.obj = Convert.ToObject(
+            openForWritingBinding.obj = Convert.ToObject(
                 FileSystem, engine);
             // Reopening for writing replaces the whole file content; any failure between here and
             // Close leaves the file truncated.
-            FileData = _dotEqualOp5_Binding.Call(
+            FileData = openForWritingBinding.Call(
                 new Object[] { pPath, ForWriting, false, TristateFalse }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp6_Binding.obj = Convert.ToObject(
+            writeBinding.obj = Convert.ToObject(
                 FileData, engine);
-            _dotEqualOp6_Binding.Call(
+            writeBinding.Call(
                 new Object[] { FileStr }, 
                 false, 
                 false, 
                 engine);
-            _dotEqualOp7_Binding.obj = Convert.ToObject(
+            closeWritingBinding.obj = Convert.ToObject(
                 FileData, engine);
-            _dotEqualOp7_Binding.Call(
+            closeWritingBinding.Call(
                 new Object[  ]{ }, 
                 false, 
                 false, 
@@ -341,7 +341,7 @@ public class Launcher
 {
     public static void Main (String[ ] args)
     {
-        GlobalScope _Globals = Microsoft.JScript.Vsa.VsaEngine.CreateEngineAndGetGlobalScope(true, 
+        GlobalScope globals = Microsoft.JScript.Vsa.VsaEngine.CreateEngineAndGetGlobalScope(true, 
                 new String[] {
                     "mscorlib, Version=1.0.5000.0, Culture=neutral, PublicKeyToken=b77a5c561934e089", 
                     "System.Windows.Forms, Version=1.0.5000.0, Culture=neutral, PublicKeyToken=b77a5c" +
@@ -349,9 +349,9 @@ public class Launcher
                     "System, Version=1.0.5000.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"});
         // The updater must be pushed on the engine's scope stack before Run, because Run and
         // Replace take their default this object from the stack top.
-        InstallPathUpdater _local = new InstallPathUpdater(_Globals);
-        ((ScriptObject)_Globals).engine.PushScriptObject(_local);
-        _local.Run();
-        ((ScriptObject)_Globals).engine.PopScriptObject();
+        InstallPathUpdater updater = new InstallPathUpdater(globals);
+        ((ScriptObject)globals).engine.PushScriptObject(updater);
+        updater.Run();
+        ((ScriptObject)globals).engine.PopScriptObject();
     }
 }
