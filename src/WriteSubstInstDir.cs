@@ -72,14 +72,13 @@ public class InstallPathUpdater : GlobalScope
                 null, 
                 engine);
         LateBinding argCountBinding = new LateBinding("Length");
-        Equality _dotEqualOp0 = new Equality(53);
+        Equality argCountEquality = new Equality(53);
         LateBinding specialFolderBinding = new LateBinding("GetSpecialFolder");
-        Equality _dotEqualOp1 = new Equality(53);
         LateBinding runtimeWinPathBinding = new LateBinding("Path");
-        Equality _dotEqualOp2 = new Equality(54);
-        Equality _dotEqualOp3 = new Equality(53);
+        Equality runtimeWinPathEquality = new Equality(54);
+        Equality modeEquality = new Equality(53);
         LateBinding compilerWinPathBinding = new LateBinding("Path");
-        Equality _dotEqualOp4 = new Equality(54);
+        Equality compilerWinPathEquality = new Equality(54);
         T_ETACCOMPINI = "ETACCompiler.ini";
         T_RUNETACINI = "RunETAC.ini";
         T_INCLDIRLISTINI = "InclDirList.txt";
@@ -93,12 +92,11 @@ public class InstallPathUpdater : GlobalScope
         TristateFalse = 0;
         WindowsFolder = 0;
         CmdLineArgs = System.Environment.GetCommandLineArgs();
-        Equality _dotEqualOp5 = _dotEqualOp0;
         argCountBinding.obj = Convert.ToObject(
             CmdLineArgs, engine);
         // Arguments count only when there are exactly three entries (program name, folder, mode);
         // any other count leaves Mode empty and nothing is rewritten.
-        if (_dotEqualOp5.EvaluateEquality(
+        if (argCountEquality.EvaluateEquality(
             argCountBinding.GetNonMissingValue(), 3))
         {
             // ArgStr is used as the base path and as the replacement text, so a folder given with
@@ -137,11 +135,10 @@ public class InstallPathUpdater : GlobalScope
             false, 
             false, 
             engine);
-        Object js_col_1 = Mode;
         // Strict comparison: the mode must be exactly the string "1"/"1u" or "2"/"2u"; any other
         // value, including an empty Mode, falls through and changes no file.
-        if ( StrictEquality.JScriptStrictEquals(js_col_1, "1") 
-                    || StrictEquality.JScriptStrictEquals(js_col_1, "1u") )
+        if ( StrictEquality.JScriptStrictEquals(Mode, "1") 
+                    || StrictEquality.JScriptStrictEquals(Mode, "1u") )
         {
             // Four locations are tried for the runtime tool: the install root, RunETAC, and
             // RunETAC\Data (both its ini and the include list). Files absent from any of them are
@@ -176,14 +173,13 @@ public class InstallPathUpdater : GlobalScope
                 ArgStr);
             // Only the plain mode "1" touches the Windows folder copy; the "u" variant rewrites
             // the install tree alone.
-            if (_dotEqualOp3.EvaluateEquality(Mode, "1"))
+            if (modeEquality.EvaluateEquality(Mode, "1"))
             {
-                Equality _dotEqualOp6 = _dotEqualOp2;
                 runtimeWinPathBinding.obj = Convert.ToObject(
                     WinPath, engine);
                 // Skips the Windows folder copy when GetSpecialFolder yields an empty path, so
                 // "\\RunETAC.ini" at a drive root is never written.
-                if (!_dotEqualOp6.EvaluateEquality(runtimeWinPathBinding.GetNonMissingValue(), ""))
+                if (!runtimeWinPathEquality.EvaluateEquality(runtimeWinPathBinding.GetNonMissingValue(), ""))
                 {
                     Path = (Convert.ToString(WinPath, true) + "\\" 
                                     + Convert.ToString(T_RUNETACINI, true));
@@ -197,8 +193,8 @@ public class InstallPathUpdater : GlobalScope
         }
         else
         {
-            if ( StrictEquality.JScriptStrictEquals(js_col_1, "2") 
-                        || StrictEquality.JScriptStrictEquals(js_col_1, "2u") )
+            if ( StrictEquality.JScriptStrictEquals(Mode, "2") 
+                        || StrictEquality.JScriptStrictEquals(Mode, "2u") )
             {
                 // Three locations are tried for the compiler tool: the install root, ETACCompiler,
                 // and ETACCompiler\Data.
@@ -224,12 +220,11 @@ public class InstallPathUpdater : GlobalScope
                     Path, 
                     ArgStr);
                 // As with mode "1", only plain "2" also updates the copy in the Windows folder.
-                if (_dotEqualOp3.EvaluateEquality(Mode, "2"))
+                if (modeEquality.EvaluateEquality(Mode, "2"))
                 {
-                    Equality _dotEqualOp7 = _dotEqualOp4;
                     compilerWinPathBinding.obj = Convert.ToObject(
                         WinPath, engine);
-                    if (!_dotEqualOp7.EvaluateEquality(compilerWinPathBinding.GetNonMissingValue(), ""))
+                    if (!compilerWinPathEquality.EvaluateEquality(compilerWinPathBinding.GetNonMissingValue(), ""))
                     {
                         Path = (Convert.ToString(WinPath, true) + "\\" 
                                         + Convert.ToString(T_ETACCOMPINI, true));
