@@ -25,18 +25,18 @@ public class InstallPathUpdater : GlobalScope
     public static Object WindowsFolder;
     public static ScriptFunction ReplaceFunction;
     internal static RegExpObject InstallDirRegex;
-    public InstallPathUpdater (GlobalScope parent) : base(parent, ((ScriptObject)parent).engine)
+    public InstallPathUpdater (GlobalScope parent) : base(parent, parent.engine)
     {
     }
     public Object Run()
     {
         Import.JScriptImport("System", engine);
-        if ((InstallDirRegex == null))
+        if (InstallDirRegex == null)
         {
             // Matches the literal placeholder "[~INSTDIR~]" with an optional leading asterisk, so
             // "*[~INSTDIR~]" is swallowed whole. The second flag makes it global, so every
             // occurrence in a file is replaced, not only the first.
-            InstallDirRegex = (RegExpObject)(engine.GetOriginalRegExpConstructor().Construct("\\*?\\[~INSTDIR~\\]", false, true, false));
+            InstallDirRegex = engine.GetOriginalRegExpConstructor().Construct("\\*?\\[~INSTDIR~\\]", false, true, false);
         }
         ReplaceFunction = FunctionDeclaration.JScriptFunctionDeclaration(typeof(InstallPathUpdater).TypeHandle, 
                 "Replace", 
@@ -345,8 +345,8 @@ public class Launcher
         // The updater must be pushed on the engine's scope stack before Run, because Run and
         // Replace take their default this object from the stack top.
         InstallPathUpdater updater = new InstallPathUpdater(globals);
-        ((ScriptObject)globals).engine.PushScriptObject(updater);
+        globals.engine.PushScriptObject(updater);
         updater.Run();
-        ((ScriptObject)globals).engine.PopScriptObject();
+        globals.engine.PopScriptObject();
     }
 }
